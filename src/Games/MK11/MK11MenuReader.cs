@@ -666,6 +666,29 @@ internal sealed partial class MK11MenuReader : IGameReader
         }
     }
 
+    /// <summary>
+    /// Logs every paint of a QTE name per side. A new text is logged with the time since that
+    /// side's previous paint; repeats of the same text are only counted, and the count goes into
+    /// the next line.
+    /// </summary>
+    private void TraceQte(string side, string text, int now)
+    {
+        bool left = side == "left";
+        string last = left ? _qteTraceLeft : _qteTraceRight;
+        int lastTick = left ? _qteTraceLeftTick : _qteTraceRightTick;
+        if (left) _qteTraceLeftTick = now; else _qteTraceRightTick = now;
+        if (text == last)
+        {
+            if (left) _qteTraceLeftRepeats++; else _qteTraceRightRepeats++;
+            return;
+        }
+        int repeats = left ? _qteTraceLeftRepeats : _qteTraceRightRepeats;
+        Logger.Info("QTE", $"{side} paint '{text}' +{(lastTick == 0 ? 0 : now - lastTick)}ms"
+            + (repeats > 0 ? $" (previous text repeated {repeats}x)" : ""));
+        if (left) { _qteTraceLeft = text; _qteTraceLeftRepeats = 0; }
+        else { _qteTraceRight = text; _qteTraceRightRepeats = 0; }
+    }
+
     private void NoteMatchStart(string path, string text)
     {
         bool isLeft = path.IndexOf("playerName.variantLeft", StringComparison.OrdinalIgnoreCase) >= 0;
