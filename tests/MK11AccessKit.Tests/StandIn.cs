@@ -40,6 +40,10 @@ internal static class StandIn
         string file = Path.Combine(root, "scenario.txt");
         File.WriteAllText(file, scenario + "\nend\n");
         string retail = Path.Combine(root, "Binaries", "Retail");
+        // Files an earlier start left in build/game are links to the same data here: unlink them,
+        // so this run starts clean and writes nothing into build/game.
+        foreach (var f in Directory.GetFiles(retail, "MK11AccessKit*.*", SearchOption.AllDirectories))
+            if (f.EndsWith(".log") || f.EndsWith(".txt") || f.EndsWith(".bmp")) File.Delete(f);
         prepare?.Invoke(Path.Combine(retail, "MK11AccessKit"));
 
         var psi = new ProcessStartInfo(Path.Combine(retail, "MK11Game"), file) { RedirectStandardOutput = true };
@@ -52,13 +56,45 @@ internal static class StandIn
         return new Run(spoken, output, root, home);
     }
 
-    /// <summary>A single-line scenario for text: set PATH TEXT.</summary>
-    public static string Set(string path, string text) => $"set {path} {text}";
-
     static void Exec(string file, params string[] args)
     {
         using var p = Process.Start(new ProcessStartInfo(file, args))!;
         p.WaitForExit();
         if (p.ExitCode != 0) throw new InvalidOperationException(file + " failed");
+    }
+}
+
+internal static class Wav
+{
+    /// <summary>Writes a 16-bit mono 44,100 Hz WAV in place of a (linked) asset: a tone, or silence.</summary>
+    public static void Tone(string path, double seconds = 0.5, double amplitude = 0.5)
+    {
+        int frames = (int)(44100 * seconds);
+        using var w = new BinaryWriter(new MemoryStream());
+        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVEfmt "u8);
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(frames * 2);
+        for (int i = 0; i < frames; i++) w.Write((short)(Math.Sin(i * 2 * Math.PI * 440 / 44100) * amplitude * 32767));
+        File.Delete(path);
+        File.WriteAllBytes(path, ((MemoryStream)w.BaseStream).ToArray());
+    }
+
+    /// <summary>Root-mean-square level of the left and right channels of a 16-bit stereo WAV, per window.</summary>
+    public static List<(double Left, double Right)> Levels(string path, double windowSeconds = 0.05)
+    {
+        var b = File.ReadAllBytes(path);
+        int window = (int)(44100 * windowSeconds), frames = (b.Length - 44) / 4;
+        var levels = new List<(double, double)>();
+        for (int start = 0; start + window <= frames; start += window)
+        {
+            double l = 0, r = 0;
+            for (int f = start; f < start + window; f++)
+            {
+                double a = BitConverter.ToInt16(b, 44 + f * 4), c = BitConverter.ToInt16(b, 46 + f * 4);
+                l += a * a; r += c * c;
+            }
+            levels.Add((Math.Sqrt(l / window), Math.Sqrt(r / window)));
+        }
+        return levels;
     }
 }

@@ -326,6 +326,9 @@ internal sealed partial class MK11MenuReader : IGameReader
             || s == StateTrigger || s == CellNormal || s == CellBullet || s == CellCentered
             || s == "LeftJustified" || s == "RightJustified" || s == "BruteBuildOn"
             || s == "DeltaAppear"
+            || s == "Completed" || s == "NotCompleted" || s == "None" || s == "RecommendationOn"
+            || s == "UseConsumables" || s == "SelectPortalKey"
+            || s.Contains("Character") || s.Contains("Difficulty") || ModCount(s) > 0
             || IsPortalState(s);
     }
 
