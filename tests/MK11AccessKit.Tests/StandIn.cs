@@ -36,7 +36,7 @@ internal static class StandIn
         string root = Path.Combine(Path.GetTempPath(), "mk11-" + Guid.NewGuid().ToString("N")[..8]);
         Exec("cp", "-al", Built, root);
         string home = Path.Combine(root, "home");
-        Directory.CreateDirectory(home);
+        Directory.CreateDirectory(Path.Combine(home, "Documents"));
         string file = Path.Combine(root, "scenario.txt");
         File.WriteAllText(file, scenario + "\nend\n");
         string retail = Path.Combine(root, "Binaries", "Retail");

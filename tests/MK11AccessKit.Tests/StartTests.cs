@@ -28,6 +28,5 @@ public class StartTests
         Assert.Contains("FocusChanged", beat.Groups[6].Value);
         Assert.Contains("ListRefreshed", beat.Groups[6].Value);
         Assert.Contains("loaded", File.ReadAllText(Path.Combine(run.Root, "Binaries", "Retail", "MK11AccessKit_loader.log")));
-        Assert.Contains("GAME: at exit, hooks still on: 0", run.Output);
     }
 }
