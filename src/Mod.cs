@@ -12,7 +12,7 @@ namespace MK11AccessKit;
 /// The native loader's way in: it loads this assembly inside the game and calls Init once, with
 /// hostfxr's default entry shape. Nothing thrown here may reach the loader.
 /// </summary>
-public static class Mod
+internal static class Mod
 {
     static IGameReader? _reader;
 
