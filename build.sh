@@ -24,6 +24,6 @@ dotnet build stubs/game/StandinGame -c Release -o "$retail" --nologo -v q
 dotnet build src -c Release -o "$retail/MK11AccessKit" --nologo -v q
 
 case "${1:-}" in
-  test) dotnet test tests/MK11AccessKit.Tests --nologo ;;
+  test) rm -rf build/runs; dotnet test tests/MK11AccessKit.Tests --nologo ;;
   run) shift; "$retail/MK11Game" "$(readlink -f "$1")" ;;
 esac

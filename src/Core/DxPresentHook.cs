@@ -47,7 +47,7 @@ internal static class DxPresentHook
     [DllImport("user32.dll")]
     static extern bool DestroyWindow(nint hwnd);
 
-    public static bool Install(IReloadedHooks hooks, Action onFrame)
+    public static void Install(IReloadedHooks hooks, Action onFrame)
     {
         nint window = CreateWindowExW(0, "STATIC", "MK11AccessKit", 0, 0, 0, 8, 8, 0, 0, 0, 0);
         nint swapChain = 0, device = 0, context = 0;
@@ -63,19 +63,17 @@ internal static class DxPresentHook
             if (hr < 0 || swapChain == 0)
             {
                 Logger.Info("Present", $"FAILED: throwaway swap chain 0x{hr:X8}");
-                return false;
+                return;
             }
             nint present = Marshal.ReadIntPtr(Marshal.ReadIntPtr(swapChain), SWAPCHAIN_PRESENT * nint.Size);
             _onFrame = onFrame;
             _hook = hooks.CreateHook<PresentFn>(PresentDetour, present);
             _hook.Activate().Enable();
             Logger.Info("Present", $"hooked Present @ 0x{present:X}");
-            return true;
         }
         catch (Exception ex)
         {
             Logger.Info("Present", "FAILED: " + ex.Message);
-            return false;
         }
         finally
         {

@@ -16,11 +16,11 @@ internal sealed record Run(List<string> Spoken, string Output, string Root, stri
 
 /// <summary>
 /// Plays a scenario in the stand-in game the way the README's start command does, on a fresh copy
-/// of build/game (hard links, so the copy is cheap), with HOME and the sound file inside it.
+/// of build/game (hard links, so the copy is cheap) in build/runs, with HOME and the sound file inside it.
 /// </summary>
 internal static class StandIn
 {
-    static readonly string Built = Path.Combine(FindRepo(), "build", "game");
+    static readonly string Build = Path.Combine(FindRepo(), "build");
 
     static string FindRepo()
     {
@@ -33,8 +33,10 @@ internal static class StandIn
     /// <param name="prepare">Called with the mod folder before the game starts.</param>
     public static Run Play(string scenario, Action<string>? prepare = null)
     {
-        string root = Path.Combine(Path.GetTempPath(), "mk11-" + Guid.NewGuid().ToString("N")[..8]);
-        Exec("cp", "-al", Built, root);
+        // Beside build/game, so the links never cross a file system.
+        string root = Path.Combine(Build, "runs", Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(Path.GetDirectoryName(root)!);
+        Exec("cp", "-al", Path.Combine(Build, "game"), root);
         string home = Path.Combine(root, "home");
         Directory.CreateDirectory(Path.Combine(home, "Documents"));
         string file = Path.Combine(root, "scenario.txt");
