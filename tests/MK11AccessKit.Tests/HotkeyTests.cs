@@ -6,9 +6,10 @@ namespace MK11AccessKit.Tests;
 public class HotkeyTests
 {
     [Fact]
-    public void F9_snapshot_writes_the_screen_text_and_the_frame_the_right_way_up()
+    public void F9_snapshot_writes_the_screen_text_and_the_multisampled_frame_the_right_way_up()
     {
         var run = StandIn.Play("""
+            swapchain 320 180 4
             set _root.Menu.List.Item_0.Label.text Towers of Time
             state _root.Menu.List.Item_0 GainFocus
             wait 300

@@ -52,9 +52,11 @@ static unsafe class Game
         Engine.Register(_base + RVA_DISPATCH2, (nint)(delegate* unmanaged<nint, nint, void>)&Dispatch);
         Engine.Register(_base + RVA_LISTFOCUS, (nint)(delegate* unmanaged<nint, int, void>)&ListFocus);
 
-        // The game's window: a 320x180 BGRA swap chain.
+        // The game's window: a BGRA swap chain, 320x180 with one sample unless "swapchain W H SAMPLES" says otherwise.
+        var chain = lines.Select(l => l.Trim().Split(' ')).FirstOrDefault(w => w[0] == "swapchain") ?? new[] { "", "320", "180", "1" };
         uint* desc = stackalloc uint[18];
-        desc[0] = 320; desc[1] = 180; desc[4] = 87; desc[7] = 1; desc[9] = 0x20; desc[10] = 1; desc[14] = 1;
+        desc[0] = uint.Parse(chain[1]); desc[1] = uint.Parse(chain[2]); desc[4] = 87; desc[7] = uint.Parse(chain[3]);
+        desc[9] = 0x20; desc[10] = 1; desc[14] = 1;
         D3D11CreateDeviceAndSwapChain(0, 1, 0, 0, 0, 0, 7, desc, out _swapChain, out _, out _, out _);
         _present = Marshal.ReadIntPtr(Marshal.ReadIntPtr(_swapChain), 8 * nint.Size);
         _list = Alloc(0x40);
@@ -112,6 +114,7 @@ static unsafe class Game
                 var until = Stopwatch.StartNew();
                 do Frame(); while (until.ElapsedMilliseconds < int.Parse(w[1]));
                 break;
+            case "swapchain": break;
             case "end": return false;
             default: Console.Error.WriteLine("GAME: unknown command: " + line); break;
         }
