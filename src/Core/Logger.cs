@@ -36,8 +36,7 @@ internal static class Logger
         {
             try
             {
-                // Opened on the first line, so lines logged before the start sets Directory still
-                // land in a file.
+                // Opened on the first line; the start sets Directory before it logs anything.
                 _writer ??= Open(Path.Combine(Directory ?? AppContext.BaseDirectory, "MK11AccessKit.log"));
                 _writer.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} [{tag}] {message}");
             }
