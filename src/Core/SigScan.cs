@@ -67,7 +67,7 @@ namespace MK11AccessKit.Core;
         int last = _size - tokens.Length;
         // Scanning runs upward from the base, and the first match wins. There is no check for
         // later duplicates.
-        for (int i = 0; i < last; i++)
+        for (int i = 0; i <= last; i++)
         {
             bool hit = true;
             for (int j = 0; j < tokens.Length; j++)

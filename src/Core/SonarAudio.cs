@@ -49,6 +49,11 @@ internal sealed class SonarAudio : IDisposable
     /// Stays empty when chest.wav fails to load, which turns off PlayItem and HasItemSound.
     /// </summary>
     private float[] _chest = Array.Empty<float>();
+    /// <summary>
+    /// Held by the mixer thread while it renders a block, and by Ping and PlayItem while they
+    /// restart a voice, so the mixer never writes a stale position back over a restart.
+    /// </summary>
+    private readonly object _mixLock = new();
 
     // ---- P/Invoke: WAVE_MAPPER default device, polled ring of eight buffers ----
 
@@ -286,12 +291,15 @@ internal sealed class SonarAudio : IDisposable
         if (!_enabled) { return; }
         Voice v = _voices[(int)dir];
         if (v.Samples.Length == 0) { return; }
-        // Retriggering restarts the ping from the first frame, even if one is already playing.
-        v.PingPos = 0;
-        // PingLen is kept so the mixer can work out frames elapsed for the attack.
-        v.PingLen = PingFrames;
-        v.PingLeft = PingFrames;
-        v.PingGain = gain < 0f ? 0f : (gain > 1f ? 1f : gain);
+        lock (_mixLock)
+        {
+            // Retriggering restarts the ping from the first frame, even if one is already playing.
+            v.PingPos = 0;
+            // PingLen is kept so the mixer can work out frames elapsed for the attack.
+            v.PingLen = PingFrames;
+            v.PingLeft = PingFrames;
+            v.PingGain = gain < 0f ? 0f : (gain > 1f ? 1f : gain);
+        }
     }
 
     public bool AnyPingActive()
@@ -324,14 +332,17 @@ internal sealed class SonarAudio : IDisposable
             }
         }
         double angle = ((pan < -1f ? -1f : (pan > 1f ? 1f : pan)) + 1d) * QuarterPi;
-        s.Samples = _chest;
-        s.Pos = 0;
-        // Playback step: +12 semitones gives 2.0, -12 gives 0.5 and +7 gives about 1.498.
-        s.Rate = Math.Pow(2.0, semitones / 12.0);
-        s.Gain = gain < 0f ? 0f : (gain > 1f ? 1f : gain);
-        s.PanL = (float)Math.Cos(angle);
-        s.PanR = (float)Math.Sin(angle);
-        s.Active = true;
+        lock (_mixLock)
+        {
+            s.Samples = _chest;
+            s.Pos = 0;
+            // Playback step: +12 semitones gives 2.0, -12 gives 0.5 and +7 gives about 1.498.
+            s.Rate = Math.Pow(2.0, semitones / 12.0);
+            s.Gain = gain < 0f ? 0f : (gain > 1f ? 1f : gain);
+            s.PanL = (float)Math.Cos(angle);
+            s.PanR = (float)Math.Sin(angle);
+            s.Active = true;
+        }
     }
 
     /// <summary>
@@ -413,7 +424,7 @@ internal sealed class SonarAudio : IDisposable
                     }
                     if (!_running) { break; }
                 }
-                RenderBlock();
+                lock (_mixLock) { RenderBlock(); }
                 WritePcm(_buf[next]);
                 int mm = waveOutWrite(_hwo, _hdr[next], hdrSize);
                 if (mm != 0)

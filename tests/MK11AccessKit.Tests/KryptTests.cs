@@ -31,6 +31,24 @@ public class KryptTests
     }
 
     [Fact]
+    public void Beacon_pans_by_the_way_the_player_faces()
+    {
+        // Facing east, a target due north lies to the left; turned to face west, to the right.
+        var run = StandIn.Play("""
+            krypt player 0 0 0
+            krypt object 0 1000 0
+            press 122
+            wait 300
+            krypt turn 180
+            wait 700
+            """, mod => Wav.Tone(Path.Combine(mod, "assets", "sonar", "chest.wav"), 0.2));
+
+        var levels = Wav.Levels(run.Wav);
+        Assert.Contains(levels, l => l.Left > 1000 && l.Left > 4 * l.Right);
+        Assert.Contains(levels, l => l.Right > 1000 && l.Right > 4 * l.Left);
+    }
+
+    [Fact]
     public void Beacon_falls_back_to_the_hud_coordinates_without_a_player_in_memory()
     {
         var run = StandIn.Play("""

@@ -23,7 +23,7 @@ internal sealed class KryptBeacon
     private float _pingTimer;
     private int _noPosFrames;
     private readonly System.Collections.Generic.List<(float x, float y)> _visited = new();
-    private const float VisitedRadius = 320f; // a little over arrival, so a few units of noise after arrival does not mark the wrong one
+    private const float VisitedRadius = 32f; // a few units of noise in a re-read still match, while a neighbour a little further off is not marked with it
 
     public bool Enabled { get; set; }
 
@@ -185,9 +185,17 @@ internal sealed class KryptBeacon
         }
 
         var offX = _objects[best].X - px; var offY = _objects[best].Y - py; var offZ = _objects[best].Z - pz;
-        // Pan is taken from the x offset alone, regardless of which way the player faces; 600
-        // units east gives 0.5.
+        // Pan is the offset across the player's facing, so turning toward the ping centres it; a
+        // target behind sits hard to its side. R1 is read as the yaw in degrees, 0 facing east and
+        // 90 north as Compass counts. The HUD's coords carry no facing, so there the x offset alone
+        // is used; 600 units east gives 0.5.
         float pan = Math.Clamp(offX / FullPanOffset, -1f, 1f);
+        if (have3d)
+        {
+            float yaw = p.R1 * MathF.PI / 180f;
+            pan = Math.Clamp((offX * MathF.Sin(yaw) - offY * MathF.Cos(yaw)) / FullPanOffset, -1f, 1f);
+            if (offX * MathF.Cos(yaw) + offY * MathF.Sin(yaw) < 0f) pan = pan < 0f ? -1f : 1f;
+        }
         // Height from the same struct; the HUD's 2D coords carry none.
         float semi = Math.Clamp(offZ / FullPitchOffset, -1f, 1f) * MaxSemitones;
         if (!have3d) semi = 0f; // no height means nothing to tell up from down; do not pretend

@@ -245,7 +245,7 @@ namespace MK11AccessKit.Games.MK11
             float a = ReadFloat(xform + OFF_XFORM_ROT);
             float b = ReadFloat(xform + OFF_XFORM_ROT + 4);
             float c = ReadFloat(xform + OFF_XFORM_ROT + 8);
-            if (!Finite(x) || !Finite(y) || !Finite(a) || !Finite(b) || !Finite(c)) return false;
+            if (!Finite(x) || !Finite(y) || !Finite(z) || !Finite(a) || !Finite(b) || !Finite(c)) return false;
 
             st = new PlayerState(x, y, z, a, b, c);
             return true;
@@ -342,7 +342,7 @@ namespace MK11AccessKit.Games.MK11
                 sb.AppendLine("#");
                 sb.AppendLine($"# hard-coded offset failed; using swept candidate +0x{best.Offset:X}");
                 spheres.Clear();
-                ok = ReadFrom(best.Array, best.Count, spheres, out total, out skipped);
+                ok = ReadFrom(best.Array, best.Count, spheres, out total, out skipped) && spheres.Count > 0;
             }
 
             if (!ok)

@@ -1316,7 +1316,9 @@ internal sealed partial class MK11MenuReader : IGameReader
             _pendingValues.Clear();
             _valuePending = false;
         }
-        _focusMatchedPath = found.Count > 0 ? matchedAt : "";
+        // Text found through the ancestor chain is labelled "ancestors", not a path: its prefix is
+        // the focused element's own path.
+        _focusMatchedPath = found.Count > 0 ? (matchedAt == "ancestors" ? focusPath : matchedAt) : "";
 
         if (found.Count == 0)
         {

@@ -179,7 +179,7 @@ static unsafe class Game
 
     // ---- the Krypt world
 
-    /// <summary>krypt player X Y Z | krypt object X Y Z [radius] | krypt move X Y Z</summary>
+    /// <summary>krypt player X Y Z | krypt object X Y Z [radius] | krypt move X Y Z | krypt turn YAW</summary>
     static void Krypt(string[] w)
     {
         float F(int i) => float.Parse(w[i], System.Globalization.CultureInfo.InvariantCulture);
@@ -192,6 +192,8 @@ static unsafe class Game
             Marshal.WriteIntPtr(_base + RVA_KRYPT, _world);
         }
         if (w[1] == "move") { Place(_player, F(2), F(3), F(4)); return; }
+        // The player's rotation floats sit at +0x124; the second is the yaw.
+        if (w[1] == "turn") { Marshal.WriteInt32(Marshal.ReadIntPtr(_player, 0x20), 0x128, BitConverter.SingleToInt32Bits(F(2))); return; }
         nint obj = Alloc(0x210);
         Marshal.WriteIntPtr(obj, _base + RVA_VTABLE);
         Marshal.WriteIntPtr(obj, 0x20, Alloc(0x130));
