@@ -204,9 +204,9 @@ namespace MK11AccessKit.Games.MK11
             // inside the module, and otherwise it stays 0. This keeps histogram keys comparable
             // across runs with different base addresses.
             long vt = 0;
-            long vrav = Marshal.ReadInt64(obj);
-            if (vrav >= SigScan.BaseAddress.ToInt64() && vrav < SigScan.ModuleEnd.ToInt64())
-                vt = vrav - SigScan.BaseAddress.ToInt64();
+            long vtablePtr = Marshal.ReadInt64(obj);
+            if (vtablePtr >= SigScan.BaseAddress.ToInt64() && vtablePtr < SigScan.ModuleEnd.ToInt64())
+                vt = vtablePtr - SigScan.BaseAddress.ToInt64();
 
             sphere = new Sphere(x, y, z, r, vt, obj);
             return true;
@@ -220,7 +220,7 @@ namespace MK11AccessKit.Games.MK11
         {
             st = default;
             nint s = ReadSingleton(out _, out _);
-            if (s == 0 || !SafeMemory.IsReadable(s + OFF_PLAYER, 0x10)) return false;
+            if (s == 0 || !SafeMemory.IsReadable(s + OFF_PLAYER, ENTRY_STRIDE)) return false;
 
             nint obj = (nint)Marshal.ReadInt64(s + OFF_PLAYER);
             if (obj == 0) return false;
@@ -269,8 +269,7 @@ namespace MK11AccessKit.Games.MK11
             sb.AppendLine($"# module base : 0x{SigScan.BaseAddress.ToInt64():X}");
             sb.AppendLine($"# module end  : 0x{SigScan.ModuleEnd.ToInt64():X}");
 
-            nint singletonSlot = SigScan.BaseAddress + (nint)RVA_SINGLETON;
-            nint singleton = ReadSingleton(out _, out long rawPtr);
+            nint singleton = ReadSingleton(out nint singletonSlot, out long rawPtr);
             sb.AppendLine($"# singleton slot : 0x{singletonSlot.ToInt64():X} (RVA 0x{RVA_SINGLETON:X})");
             sb.AppendLine($"# singleton raw  : 0x{rawPtr:X}");
 
@@ -330,8 +329,7 @@ namespace MK11AccessKit.Games.MK11
             }
 
             var spheres = new List<Sphere>();
-            int total = 0, skipped = 0;
-            bool ok = TryReadSpheres(spheres, out total, out skipped);
+            bool ok = TryReadSpheres(spheres, out int total, out int skipped);
 
             // The candidate with the most live probe entries is used. On a tie the one at the
             // lowest offset is kept, because only a strictly greater count replaces it.
