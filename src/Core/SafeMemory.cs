@@ -3,16 +3,16 @@ using System.Runtime.InteropServices;
 
 namespace MK11AccessKit.Core;
 
-    /// <summary>
-    /// Reads that refuse a bad pointer instead of throwing.
-    ///
-    /// An access violation inside Present or CalcCanvas is what killed the game, and
-    /// Present calls the theme provider for every zone and resolves the focus label
-    /// for every menu every frame. A single unreadable pointer there ends the process.
-    ///
-    /// Win32 only, so this project needs no dependency the loader does not already have.
-    /// </summary>
-    internal static class SafeMemory
+/// <summary>
+/// Reads that refuse a bad pointer instead of throwing.
+///
+/// An access violation inside Present or CalcCanvas is what killed the game, and
+/// Present calls the theme provider for every zone and resolves the focus label
+/// for every menu every frame. A single unreadable pointer there ends the process.
+///
+/// Win32 only, so this project needs no dependency the loader does not already have.
+/// </summary>
+internal static class SafeMemory
 {
     const uint MEM_COMMIT = 0x1000;
     const uint PAGE_READABLE_MASK =
@@ -76,5 +76,5 @@ namespace MK11AccessKit.Core;
     /// returns false.
     /// </summary>
     public static bool IsLiveObject(nint p) =>
-        IsLiveObject(p, (long)SigScan.BaseAddress, (long)SigScan.ModuleEnd);
+        IsLiveObject(p, SigScan.BaseAddress, SigScan.ModuleEnd);
 }

@@ -3,10 +3,10 @@ using System.Diagnostics;
 
 namespace MK11AccessKit.Core;
 
-    /// <summary>
-    /// Byte-signature scan of the game's main module.
-    /// </summary>
-    internal static class SigScan
+/// <summary>
+/// Byte-signature scan of the game's main module.
+/// </summary>
+internal static class SigScan
 {
     private static nuint _base;
     private static int _size;
