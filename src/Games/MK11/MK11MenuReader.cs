@@ -62,8 +62,8 @@ internal sealed partial class MK11MenuReader : IGameReader
         public string FullPath = "";  // complete _root.* path, read from the element at capture time
         public string Text = "";
         public nint[] Ancestors = Array.Empty<nint>();
-        // Tick of the most recent paint, for the same-repaint filter.
         public long Seq;
+        // Tick of the most recent paint, for the same-repaint filter.
         public int Tick;
     }
 
@@ -87,8 +87,8 @@ internal sealed partial class MK11MenuReader : IGameReader
     private string _matchLeft = "", _matchRight = "", _lastMatch = "";
     private volatile string _abilityTabBase = "";
     // Last three ability cards.
-    private string[] _abilityCards = new string[3];
-    private string[] _abilityCardsRead = new string[3];
+    private string[] _abilityCards = new string[AbilitySlotCount];
+    private string[] _abilityCardsRead = new string[AbilitySlotCount];
     private string _qteTraceLeft = "", _qteTraceRight = "";
     private int _qteTraceLeftTick, _qteTraceRightTick, _qteTraceLeftRepeats, _qteTraceRightRepeats;
     private volatile string _abilityWarnPath = "";
@@ -1485,6 +1485,13 @@ internal sealed partial class MK11MenuReader : IGameReader
         Say(string.Join(", ", parts), "value");
     }
 
+    /// <summary>
+    /// Climbs from the focused element up to two levels looking for painted text
+    /// beneath it, and stops at the first level that has any. The climb never goes
+    /// above an indexed segment, so it cannot spill into sibling rows. If nothing
+    /// is found, it falls back to text whose captured ancestor chain contains the
+    /// focused element.
+    /// </summary>
     private List<TextElem> CollectFocusText(nint target, string focusPath, out string matchedAt)
     {
         matchedAt = focusPath;
@@ -3576,17 +3583,12 @@ internal sealed partial class MK11MenuReader : IGameReader
                 }
                 parts.Add(name);
                 int empty = 0;
-                for (int slot = 0; slot < 3; slot++)
+                for (int slot = 0; slot < AbilitySlotCount; slot++)
                 {
                     string ability = panel + "ability" + slot.ToString() + ".";
                     string abilityName = TextProcessor.Clean(LookText(live, ability + "abilityName.Text")).Trim();
                     string abilityDesc = TextProcessor.Clean(LookText(live, ability + "abilityDesc.Text")).Trim();
                     bool named = abilityName.Length > 0 && !abilityName.Equals("None", StringComparison.OrdinalIgnoreCase);
-                    // Climbs from the focused element up to two levels looking for painted text
-                    // beneath it, and stops at the first level that has any. The climb never goes
-                    // above an indexed segment, so it cannot spill into sibling rows. If nothing
-                    // is found, it falls back to text whose captured ancestor chain contains the
-                    // focused element.
                     if (!named && abilityDesc.Length == 0)
                     {
                         empty++;
@@ -3601,7 +3603,7 @@ internal sealed partial class MK11MenuReader : IGameReader
                         parts.Add(FirstSentence(abilityDesc));
                     }
                 }
-                if (empty == 3)
+                if (empty == AbilitySlotCount)
                 {
                     parts.Add("no abilities equipped");
                 }
@@ -3626,9 +3628,9 @@ internal sealed partial class MK11MenuReader : IGameReader
         }
     }
 
-    private void NoteEndOfMatchState(string sp, string state)
+    private void NoteEndOfMatchState(string path, string state)
     {
-        if (sp.Length == 0)
+        if (path.Length == 0)
         {
             return;
         }
@@ -3636,22 +3638,22 @@ internal sealed partial class MK11MenuReader : IGameReader
         // finisher ended the match. The result line prefixes it only within 15 s of that record.
         if (state.EndsWith("BuildOn", StringComparison.Ordinal))
         {
-            if (sp.StartsWith(FinishRoot, StringComparison.Ordinal) && sp.IndexOf('.', FinishRoot.Length) < 0)
+            if (path.StartsWith(FinishRoot, StringComparison.Ordinal) && path.IndexOf('.', FinishRoot.Length) < 0)
             {
-                _finisherKind = sp.Substring(FinishRoot.Length);
+                _finisherKind = path.Substring(FinishRoot.Length);
                 _finisherTick = Environment.TickCount;
             }
-            else if (string.Equals(sp, FriendshipRoot, StringComparison.Ordinal))
+            else if (string.Equals(path, FriendshipRoot, StringComparison.Ordinal))
             {
                 _finisherKind = "friendship";
                 _finisherTick = Environment.TickCount;
             }
             else
             {
-                int markAt = sp.IndexOf(WinGraphicMark, StringComparison.Ordinal);
+                int markAt = path.IndexOf(WinGraphicMark, StringComparison.Ordinal);
                 if (markAt >= 0)
                 {
-                    string kind = sp.Substring(markAt + WinGraphicMark.Length);
+                    string kind = path.Substring(markAt + WinGraphicMark.Length);
                     if (kind.Length > 0 && kind.IndexOf('.') < 0 && !string.Equals(kind, "win", StringComparison.OrdinalIgnoreCase))
                     {
                         _finisherKind = kind;
@@ -3662,18 +3664,18 @@ internal sealed partial class MK11MenuReader : IGameReader
         }
         // The && binds tighter than ||, so a winsText leaf triggers on any tracked state, while
         // VictoryVis wins triggers only on BuildOn.
-        if (sp.EndsWith(WinsTextLeaf, StringComparison.Ordinal) || sp.EndsWith(VictoryWins, StringComparison.Ordinal) && state == "BuildOn")
+        if (path.EndsWith(WinsTextLeaf, StringComparison.Ordinal) || path.EndsWith(VictoryWins, StringComparison.Ordinal) && state == "BuildOn")
         {
-            _matchResultPath = sp;
+            _matchResultPath = path;
             _matchResultTick = Environment.TickCount;
             _matchResultPending = true;
         }
         if (state == "DeltaAppear")
         {
-            int walletAt = sp.IndexOf(WalletMark, StringComparison.Ordinal);
+            int walletAt = path.IndexOf(WalletMark, StringComparison.Ordinal);
             if (walletAt >= 0)
             {
-                _rewardBase = sp.Substring(0, walletAt + WalletMark.Length);
+                _rewardBase = path.Substring(0, walletAt + WalletMark.Length);
                 _rewardTick = Environment.TickCount;
                 _rewardPending = true;
             }
@@ -4622,11 +4624,11 @@ internal sealed partial class MK11MenuReader : IGameReader
                     // Pad input counts only when a control is past its dead zone and the packet
                     // number changed since the last poll, so a held stick does not keep marking
                     // the pad as recent.
-                    if (active && (!_padSeen || state.dwPacketNumber != _padPacket[(int)i]))
+                    if (active && (!_padSeen || state.dwPacketNumber != _padPacket[i]))
                     {
                         _padTick = now;
                     }
-                    _padPacket[(int)i] = state.dwPacketNumber;
+                    _padPacket[i] = state.dwPacketNumber;
                 }
                 _padSeen = true;
             }
