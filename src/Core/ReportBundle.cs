@@ -291,8 +291,8 @@ internal static class ReportBundle
         var entry = zip.CreateEntry(entryName, CompressionLevel.Optimal);
         // Every entry passes through Scrub, including copied log files. Disposing the writer
         // flushes it into the entry.
-        using var stream = new StreamWriter(entry.Open(), Encoding.UTF8);
-        stream.Write(Scrub(text));
+        using var writer = new StreamWriter(entry.Open(), Encoding.UTF8);
+        writer.Write(Scrub(text));
     }
 
     static void AddFile(ZipArchive zip, string path, string entryName)

@@ -1,5 +1,3 @@
-using MK11AccessKit.Core;
-
 namespace MK11AccessKit.Speech;
 
 /// <summary>
